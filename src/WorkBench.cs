@@ -57,9 +57,14 @@ namespace SSWorkBench
                     foreach (ConstructorInfo c in m_constructors)
                     {
                         ParameterInfo[] p = c.GetParameters();
-                        if (p.Length == Args.Length)
+                        if (p.Length == Args.Length && m_instance == null)
                         {
-                            object[] o = GetParams(p, Args);
+                            object[] o = null;
+                            try
+                            {
+                                o = GetParams(p, Args);
+                            }
+                            catch (Exception) { o = null; }
                             if (o != null)
                                 m_instance = c.Invoke(o);
                         }
@@ -106,7 +111,7 @@ namespace SSWorkBench
                     Result = null;
                 }
             }
-            return Result;
+            throw new MissingMethodException(m_type.FullName, MethodName);
         }
 
         public TResult SetProperty(string name, string[] args)
@@ -388,8 +393,13 @@ namespace SSWorkBench
                     if (!GetInstance(nick2))
                     {
                         CInstance work = new CInstance(WorkAssembly.m_assembly, nick2, name, CtorArgs);
-                        Result = TResult.ActionCreatedType;
-                        ss_instances[ssi_count++] = work;
+                        Result = TResult.ActionCreateTypeFail;
+                        if (work.m_instance != null)
+                        {
+                            ss_instances[ssi_count] = work;
+                            Result = TResult.ActionCreatedType;
+                            ssi_count++;
+                        }
                     }
                 }
             }

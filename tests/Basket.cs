@@ -21,6 +21,12 @@ namespace Shop
             Count = count;
         }
 
+        public Basket(int count, string owner)
+        {
+            Owner = owner;
+            Count = count;
+        }
+
         public int Add(int n)
         {
             Count += n;

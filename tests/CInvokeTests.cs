@@ -42,8 +42,18 @@ namespace SSWorkBench.Tests
             Basket b2 = Create("b2", "^'ann'^5");
             Assert.Equal("ann", b2.Owner);
             Assert.Equal(5, b2.Count);
+            // (string, int) fails to convert, so (int, string) is tried; only the first that takes them runs
+            Assert.Equal("bob", Create("b4", "^3^'bob'").Owner);
+            Assert.Equal("7", Create("b5", "^7^8").Owner);
             Assert.Equal(9, CInvoke.CreateType("shop^b1^Shop.Basket^-"));
             Assert.Equal(11, CInvoke.CreateType("nobody^b3^Shop.Basket^-"));
+            Assert.False(CInvoke.GetInstance("b3"));
+            Assert.Equal(3, CInvoke.CreateType("shop^b3^Shop.Missing^-"));
+            Assert.False(CInvoke.GetInstance("b3"));
+            // the table holds 100: one more fails and leaves the table usable
+            for (int i = 0; i < 96; i++)
+                CInvoke.CreateType("shop^n" + i + "^Shop.Basket^-");
+            Assert.Equal(4, CInvoke.CreateType("shop^b3^Shop.Basket^-"));
             Assert.False(CInvoke.GetInstance("b3"));
         }
 
@@ -63,6 +73,10 @@ namespace SSWorkBench.Tests
             Assert.Equal(10, CInvoke.Invoke("shop^b2^Take^-^null"));
             Assert.Equal(0, Find("b2").Result);
             Assert.Equal(1, CInvoke.Invoke("shop^b9^Add^-^3"));
+            Assert.Equal(13, CInvoke.Invoke("shop^b1^Colour^-"));
+            Assert.Equal(13, CInvoke.Invoke("shop^b1^Add^-"));
+            Assert.Equal(13, CInvoke.Invoke("shop^b1^AddAll^-^null"));
+            Assert.Null(Find("b1").Result);
         }
 
         [Fact]
