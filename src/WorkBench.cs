@@ -293,9 +293,8 @@ namespace SSWorkBench
 
         public static int SSBreakPoint(string param)
         {
-            CInvoke ss = new CInvoke();
             Debugger.Break();
-            return 5;
+            return (int)TResult.ActionSuccess;
         }
 
         public static CInstance WorkInstance = null;
