@@ -377,7 +377,7 @@ namespace SSWorkBench
                 Result = TResult.ActionAssemblyNotFound;
                 string[] args = Split(Command);
                 string nick = args[0];
-                string nick2 = args[1];
+                string instancenick = args[1];
                 string name = args[2];
                 string padding = args[3];
                 string[] CtorArgs = null;
@@ -389,9 +389,9 @@ namespace SSWorkBench
                 if (GetAssembly(nick))
                 {
                     Result = TResult.ActionTypeExists;
-                    if (!GetInstance(nick2))
+                    if (!GetInstance(instancenick))
                     {
-                        CInstance work = new CInstance(WorkAssembly.m_assembly, nick2, name, CtorArgs);
+                        CInstance work = new CInstance(WorkAssembly.m_assembly, instancenick, name, CtorArgs);
                         Result = TResult.ActionCreateTypeFail;
                         if (work.m_instance != null)
                         {
@@ -416,11 +416,11 @@ namespace SSWorkBench
                 Result = TResult.ActionInvokeFail;
                 string[] args = Split(command);
                 string nick = args[0];
-                string nick2 = args[1];
+                string instancenick = args[1];
                 string propname = args[2];
                 if (GetAssembly(nick))
                 {
-                    if (GetInstance(nick2))
+                    if (GetInstance(instancenick))
                     {
                         Result = WorkInstance.GetProperty(propname);
                     }
@@ -440,7 +440,7 @@ namespace SSWorkBench
                 Result = TResult.ActionInvokeFail;
                 string[] args = Split(command);
                 string nick = args[0];
-                string nick2 = args[1];
+                string instancenick = args[1];
                 string propname = args[2];
                 string padding = args[3];
                 string[] propargs = null;
@@ -451,7 +451,7 @@ namespace SSWorkBench
                 }
                 if (GetAssembly(nick))
                 {
-                    if (GetInstance(nick2))
+                    if (GetInstance(instancenick))
                     {
                         Result = WorkInstance.SetProperty(propname, propargs);
                     }
@@ -471,7 +471,7 @@ namespace SSWorkBench
                 Result = TResult.ActionInvokeFail;
                 string[] args = Split(command);
                 string nick = args[0];
-                string nick2 = args[1];
+                string instancenick = args[1];
                 string methodname = args[2];
                 string padding = args[3];
                 string[] methodargs = null;
@@ -482,7 +482,7 @@ namespace SSWorkBench
                 }
                 if (GetAssembly(nick))
                 {
-                    if (GetInstance(nick2))
+                    if (GetInstance(instancenick))
                     {
                         WorkInstance.Invoke(methodname, methodargs);
                         Result = TResult.ActionInvokedOk;
