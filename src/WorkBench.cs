@@ -116,7 +116,7 @@ namespace SSWorkBench
 
         public TResult SetProperty(string name, string[] args)
         {
-            TResult Result = TResult.ActionInvokeFail;
+            TResult Status = TResult.ActionInvokeFail;
             try
             {
                 PropertyInfo pInfo = m_type.GetProperty(name);
@@ -137,7 +137,7 @@ namespace SSWorkBench
                             {
                                 pInfo.SetValue(m_instance, Params[0], null);
                                 Debug.WriteLine("Set Property:" + pInfo.Name + "=" + Params[0]);
-                                Result = TResult.ActionInvokedOk;
+                                Status = TResult.ActionInvokedOk;
                             }
                             else
                             {
@@ -150,9 +150,9 @@ namespace SSWorkBench
             catch (Exception e)
             {
                 Debug.WriteLine("Set Property:" + name + " failed " + e.Message);
-                Result = TResult.ActionException;
+                Status = TResult.ActionException;
             }
-            return Result;
+            return Status;
         }
 
         public TResult GetProperty(string name)
